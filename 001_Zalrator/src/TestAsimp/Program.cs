@@ -14,7 +14,7 @@ namespace TestAsimp
 			Application.EnableVisualStyles();
 			// Must run before any window is created.
 			Application.SetCompatibleTextRenderingDefault(false);
-			Application.Run(new Form1());
+			Application.Run(new BroadcastFinderUI.EthernetStationBrowseDialog(false));
 		}
 	}
 }

@@ -71,9 +71,11 @@ namespace BroadcastFinderUI
                     lang = ConfigurationManager.AppSettings["Localized"];   
             }
 
-            // Any language other than "cs" switches the UI culture to English.
+            // "cs" switches the UI culture to Czech, any other language to English.
             if (lang != "cs")
                 System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en");
+            else
+                System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("cs");
 
             string portStr = ConfigurationManager.AppSettings["Port"];
             // Without a Port setting the field keeps 75.
@@ -81,6 +83,7 @@ namespace BroadcastFinderUI
             {
                 if (int.TryParse(portStr, out port) == false)
                 {
+                    port = 75; // TryParse has set it to 0
                     MessageBox.Show("Chybně zadán port v konfiguračním souboru. Bude nastaven defautní 75");                    
                 }
             }
@@ -435,6 +438,7 @@ namespace BroadcastFinderUI
                         // that IP is not sent to a stale hardware mapping. The exit code is
                         // ignored.
                         DoCommandLine("arp","-d " + old.ToString());
+                        station.IpAddress = ip; // the restart below goes to the new address
                         break;
                     case AsimpBroadcastFinder.EthernetSettingsResult.NotSupported: MessageBox.Show(Strings.Msg_permission, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Asterisk); break;
                     default: MessageBox.Show(Strings.Msg_error_settings, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Asterisk); break;

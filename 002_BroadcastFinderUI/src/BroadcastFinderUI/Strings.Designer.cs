@@ -53,6 +53,12 @@ namespace BroadcastFinderUI {
             }
         }
         
+        internal static string Cancel {
+            get {
+                return ResourceManager.GetString("Cancel", resourceCulture);
+            }
+        }
+        
         internal static string Chyba_komunikace {
             get {
                 return ResourceManager.GetString("Chyba_komunikace", resourceCulture);
@@ -152,6 +158,18 @@ namespace BroadcastFinderUI {
         internal static string Msg_Dip_timeout {
             get {
                 return ResourceManager.GetString("Msg_Dip_timeout", resourceCulture);
+            }
+        }
+        
+        internal static string Msg_dip_complete {
+            get {
+                return ResourceManager.GetString("Msg_dip_complete", resourceCulture);
+            }
+        }
+        
+        internal static string Msg_dip2_off {
+            get {
+                return ResourceManager.GetString("Msg_dip2_off", resourceCulture);
             }
         }
         

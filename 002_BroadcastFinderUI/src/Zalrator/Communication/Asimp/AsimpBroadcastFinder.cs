@@ -514,7 +514,7 @@ namespace Zalrator.Communication.Asimp
             return received;
         }
 
-        private bool CheckMessage(byte[] receiveBytes, int iLen)
+        internal static bool CheckMessage(byte[] receiveBytes, int iLen)
         {
             if (receiveBytes == null || iLen < 6 || iLen > receiveBytes.Length) return false;
             int index = iLen;

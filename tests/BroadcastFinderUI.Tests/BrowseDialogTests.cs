@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Net;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BroadcastFinderUI.Tests
+{
+    /// <summary>The station browser's jobs against the stand-in stations (inside asimp-pc, under Xvfb).</summary>
+    public class BrowseDialogTests
+    {
+        [Fact]
+        public void Search_ListsEveryStationUnderItsAdapter()
+        {
+            using (EthernetStationBrowseDialog dialog = Ui.ShowSearched())
+            {
+                ListView list = Ui.Field<ListView>(dialog, "listView1");
+                Assert.Equal(new[] { "198.51.100.130", "198.51.100.131", "198.51.100.132" },
+                    list.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).OrderBy(s => s));
+                Assert.All(list.Items.Cast<ListViewItem>(), i => Assert.Equal("Adapter: asimp0", i.Group.Header));
+                ListViewItem b = Ui.Select(dialog, "198.51.100.131");
+                Assert.Equal(new[] { "EIO-100", "198.51.100.131", "02-00-5E-10-01-31", "B0000131", "255.255.255.0", "(75)" },
+                    b.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
+                Assert.Equal("75", Ui.Select(dialog, "198.51.100.130").SubItems[5].Text);
+                Assert.Contains("asimp0  198.51.100.1", b.ToolTipText);
+            }
+        }
+
+        [Fact]
+        public void Escape_CancelsTheSearch()
+        {
+            using (EthernetStationBrowseDialog dialog = new EthernetStationBrowseDialog(false))
+            {
+                dialog.Show();
+                int start = Environment.TickCount;
+                Ui.Call(dialog, "Form1_KeyDown", dialog, new KeyEventArgs(Keys.Escape));
+                Ui.WaitSearched(dialog);
+                Assert.True(Environment.TickCount - start < 3000, "the search ran on");
+            }
+        }
+
+        [Fact]
+        public void ModalOk_ReturnsTheSelectedStation()
+        {
+            using (EthernetStationBrowseDialog dialog = new EthernetStationBrowseDialog(true))
+            using (Timer timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (sender, e) =>
+                {
+                    if (!dialog.Visible || !Ui.Field<Button>(dialog, "button2").Enabled)
+                        return;
+                    timer.Stop();
+                    Ui.Select(dialog, "198.51.100.131");
+                    Ui.Field<Button>(dialog, "buttonOK").PerformClick();
+                };
+                timer.Start();
+                Assert.Equal(DialogResult.OK, dialog.ShowDialog());
+                Assert.Equal(IPAddress.Parse("198.51.100.131"), dialog.StationIPAddress);
+                Assert.Equal(75, dialog.StationPort);
+            }
+        }
+
+        /// <summary>Change IP on the selected station: fills in the dialog, says yes to the restart.</summary>
+        private static List<Form> ChangeIp(EthernetStationBrowseDialog dialog, string from, string ip, int port)
+        {
+            List<Form> windows = new List<Form>();
+            Ui.Select(dialog, from);
+            using (Timer timer = Ui.Answer(form =>
+            {
+                windows.Add(form);
+                EnterEthernetParams p = form as EnterEthernetParams;
+                if (p == null)
+                {
+                    form.DialogResult = DialogResult.Yes;
+                    return;
+                }
+                p.Ip = IPAddress.Parse(ip);
+                p.Port = port;
+                p.AcceptButton.PerformClick();
+            }))
+            {
+                Ui.Field<ContextMenuStrip>(dialog, "contextMenuStrip1").Items[0].PerformClick();
+                Ui.WaitSearched(dialog);
+            }
+            return windows;
+        }
+
+        [Fact]
+        public void ChangeIp_GivesTheStationANewIpAndPort()
+        {
+            using (EthernetStationBrowseDialog dialog = Ui.ShowSearched())
+            {
+                try
+                {
+                    List<Form> windows = ChangeIp(dialog, "198.51.100.130", "198.51.100.150", 76);
+                    Assert.IsType<EnterEthernetParams>(windows[0]);
+                    Assert.Equal(2, windows.Count); // the restart question, and no error
+                    ListViewItem a = Ui.Select(dialog, "198.51.100.150");
+                    Assert.Equal("02-00-5E-10-01-30", a.SubItems[2].Text);
+                    Assert.Equal("76", a.SubItems[5].Text);
+                }
+                finally
+                {
+                    ChangeIp(dialog, "198.51.100.150", "198.51.100.130", 75);
+                }
+                Assert.Equal("75", Ui.Select(dialog, "198.51.100.130").SubItems[5].Text);
+            }
+        }
+
+        [Fact]
+        public void DipMenu_IsEnabledOnlyForTheConfiguredHwTypes()
+        {
+            using (EthernetStationBrowseDialog dialog = Ui.ShowSearched())
+            {
+                ToolStripMenuItem dip = Ui.Field<ToolStripMenuItem>(dialog, "konfiguraceToolStripMenuItem");
+                Ui.Select(dialog, "198.51.100.131");
+                Ui.Call(dialog, "contextMenuStrip1_Opening", dialog, new CancelEventArgs());
+                Assert.False(dip.Enabled);
+                Ui.Select(dialog, "198.51.100.130");
+                Ui.Call(dialog, "contextMenuStrip1_Opening", dialog, new CancelEventArgs());
+                Assert.True(dip.Enabled);
+            }
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+namespace BroadcastFinderUI.Tests
+{
+    public class LanguageTests
+    {
+        private static string NoNetMessage()
+        {
+            Type strings = typeof(EthernetStationBrowseDialog).Assembly.GetType("BroadcastFinderUI.Strings");
+            return (string)strings.GetProperty("Msg_no_net", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        }
+
+        /// <summary>The test configuration says Localized=cs; IdePreferences.xml comes before it.</summary>
+        [Fact]
+        public void Language_IdePreferencesBeforeLocalizedSetting()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "asimp-lang-" + Guid.NewGuid().ToString("N"));
+            string old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+            try
+            {
+                new EthernetStationBrowseDialog(false).Dispose();
+                Assert.Equal("Není dostupná žádná síť.", NoNetMessage());
+
+                Directory.CreateDirectory(Path.Combine(home, "DetStudio"));
+                File.WriteAllText(Path.Combine(home, "DetStudio", "IdePreferences.xml"), "<IdePreferences><IdeLanguage>de</IdeLanguage></IdePreferences>");
+                new EthernetStationBrowseDialog(false).Dispose();
+                Assert.Equal("No network is available.", NoNetMessage());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", old);
+                if (Directory.Exists(home))
+                    Directory.Delete(home, true);
+            }
+        }
+    }
+}
