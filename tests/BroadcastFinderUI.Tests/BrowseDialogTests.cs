@@ -64,6 +64,40 @@ namespace BroadcastFinderUI.Tests
             }
         }
 
+        [Fact]
+        public void InputBox_ReturnsTheTextOnOkOnly()
+        {
+            using (Ui.Answer(form => form.AcceptButton.PerformClick()))
+                Assert.Equal("198.51.100.130", InputBox.Show("Address", "Set IP", "198.51.100.130"));
+            using (Ui.Answer(form => form.CancelButton.PerformClick()))
+                Assert.Equal("", InputBox.Show("Address", "Set IP", "198.51.100.130"));
+        }
+
+        [Fact]
+        public void NastavIP_SetsTheIpOfTheStationAtThatAddress()
+        {
+            using (EthernetStationBrowseDialog dialog = new EthernetStationBrowseDialog(true))
+            {
+                string to = "198.51.100.150";
+                using (Ui.Answer(form =>
+                {
+                    EnterEthernetParams p = form as EnterEthernetParams;
+                    if (p != null)
+                    {
+                        p.Ip = IPAddress.Parse(to);
+                        p.AcceptButton.PerformClick();
+                    }
+                }))
+                {
+                    dialog.NastavIP(IPAddress.Parse("198.51.100.130"), 75);
+                    using (EthernetStationBrowseDialog search = Ui.ShowSearched())
+                        Assert.Equal("02-00-5E-10-01-30", Ui.Select(search, "198.51.100.150").SubItems[2].Text);
+                    to = "198.51.100.130";
+                    dialog.NastavIP(IPAddress.Parse("198.51.100.150"), 75);
+                }
+            }
+        }
+
         /// <summary>Change IP on the selected station: fills in the dialog, says yes to the restart.</summary>
         private static List<Form> ChangeIp(EthernetStationBrowseDialog dialog, string from, string ip, int port)
         {
