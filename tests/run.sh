@@ -7,7 +7,7 @@ packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages:
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 stubs/asimp-net.sh up || { stubs/asimp-net.sh down; exit 1; }
 xvfb-run -a -s "-screen 0 1280x1024x24" ip netns exec asimp-pc env LANG=en_US.UTF-8 MONO_IOMAP=all \
-    mono "$runner" tests/Zalrator.Tests/bin/Debug/net48/Zalrator.Tests.dll \
+    timeout 900 mono "$runner" tests/Zalrator.Tests/bin/Debug/net48/Zalrator.Tests.dll \
     tests/BroadcastFinderUI.Tests/bin/Debug/net48/BroadcastFinderUI.Tests.dll \
     -parallel none -noshadow -xml tests/results.xml
 rc=$?

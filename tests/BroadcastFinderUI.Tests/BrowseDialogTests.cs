@@ -79,14 +79,18 @@ namespace BroadcastFinderUI.Tests
             using (EthernetStationBrowseDialog dialog = new EthernetStationBrowseDialog(true))
             {
                 string to = "198.51.100.150";
+                List<string> others = new List<string>();
                 using (Ui.Answer(form =>
                 {
                     EnterEthernetParams p = form as EnterEthernetParams;
-                    if (p != null)
+                    if (p == null)
                     {
-                        p.Ip = IPAddress.Parse(to);
-                        p.AcceptButton.PerformClick();
+                        others.Add(form.GetType().Name);
+                        form.DialogResult = DialogResult.No;
+                        return;
                     }
+                    p.Ip = IPAddress.Parse(to);
+                    p.AcceptButton.PerformClick();
                 }))
                 {
                     dialog.NastavIP(IPAddress.Parse("198.51.100.130"), 75);
@@ -95,6 +99,7 @@ namespace BroadcastFinderUI.Tests
                     to = "198.51.100.130";
                     dialog.NastavIP(IPAddress.Parse("198.51.100.150"), 75);
                 }
+                Assert.Empty(others.Where(name => name != "ProgressInfo")); // no restart asked for an IP alone
             }
         }
 
