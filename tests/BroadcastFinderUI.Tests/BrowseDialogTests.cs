@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Windows.Forms;
 using Xunit;
 
@@ -147,6 +148,35 @@ namespace BroadcastFinderUI.Tests
                     ChangeIp(dialog, "198.51.100.150", "198.51.100.130", 75);
                 }
                 Assert.Equal("75", Ui.Select(dialog, "198.51.100.130").SubItems[5].Text);
+            }
+        }
+
+        [Fact]
+        public void EnterEthernetParams_StaysOpenUntilThePortIsValid()
+        {
+            NetworkInterface adapter = NetworkInterface.GetAllNetworkInterfaces().Single(n => n.Name == "asimp0");
+            using (EnterEthernetParams p = new EnterEthernetParams(adapter))
+            {
+                List<Form> windows = new List<Form>();
+                p.Ip = p.Gateway = IPAddress.Parse("198.51.100.130");
+                p.SupportChangePort = true;
+                p.Port = 0;
+                using (Ui.Answer(form =>
+                {
+                    windows.Add(form);
+                    if (form == p)
+                    {
+                        p.BeginInvoke(new Action(p.AcceptButton.PerformClick));
+                        return;
+                    }
+                    form.DialogResult = DialogResult.OK;
+                    p.Port = 65535;
+                    p.BeginInvoke(new Action(p.AcceptButton.PerformClick));
+                }))
+                    Assert.Equal(DialogResult.OK, p.ShowDialog());
+                Assert.Equal(2, windows.Count); // the dialog, then the message about the port
+                Assert.Equal(65535, p.Port);
+                Assert.Equal("255.255.255.0", p.Mask.ToString());
             }
         }
 
