@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 namespace BroadcastFinderUI.Tests
@@ -22,12 +23,14 @@ namespace BroadcastFinderUI.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
             try
             {
-                new EthernetStationBrowseDialog(false).Dispose();
+                using (EthernetStationBrowseDialog dialog = new EthernetStationBrowseDialog(false))
+                    Assert.Equal("Obnovit", Ui.Field<Button>(dialog, "button2").Text);
                 Assert.Equal("Není dostupná žádná síť.", NoNetMessage());
 
                 Directory.CreateDirectory(Path.Combine(home, "DetStudio"));
                 File.WriteAllText(Path.Combine(home, "DetStudio", "IdePreferences.xml"), "<IdePreferences><IdeLanguage>de</IdeLanguage></IdePreferences>");
-                new EthernetStationBrowseDialog(false).Dispose();
+                using (EthernetStationBrowseDialog dialog = new EthernetStationBrowseDialog(false))
+                    Assert.Equal("Refresh", Ui.Field<Button>(dialog, "button2").Text);
                 Assert.Equal("No network is available.", NoNetMessage());
             }
             finally
