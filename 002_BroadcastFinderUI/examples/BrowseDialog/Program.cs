@@ -8,7 +8,7 @@ namespace BrowseDialog
     /// <summary>
     /// Example of the station browser as a library. Without arguments it lets the user choose a
     /// station and prints its address and port; with an argument (a suggested address) it asks for
-    /// a station's address and sets that station's IP.
+    /// a station's address and sets that station's IP, or prints why it cannot and returns 1.
     /// Usage: BrowseDialog.exe [address]
     /// </summary>
     internal static class Program
@@ -24,7 +24,15 @@ namespace BrowseDialog
                     string address = InputBox.Show("Station IP address:", "Set IP", args[0]);
                     if (address == "")
                         return 1;
-                    dialog.NastavIP(IPAddress.Parse(address), 75);
+                    try
+                    {
+                        dialog.NastavIP(IPAddress.Parse(address), 75);
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine(ex.Message);
+                        return 1;
+                    }
                     return 0;
                 }
                 if (dialog.ShowDialog() != DialogResult.OK)
