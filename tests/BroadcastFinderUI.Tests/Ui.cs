@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -68,18 +69,12 @@ namespace BroadcastFinderUI.Tests
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (sender, e) =>
             {
-                foreach (Form form in new List<Form>(Application.OpenForms.Cast()))
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                     if (!(form is EthernetStationBrowseDialog) && form.Visible && seen.Add(form))
                         answer(form);
             };
             timer.Start();
             return timer;
-        }
-
-        private static IEnumerable<Form> Cast(this FormCollection forms)
-        {
-            foreach (Form f in forms)
-                yield return f;
         }
     }
 }
