@@ -1,7 +1,8 @@
 #!/bin/sh
 # Stand-in network for the finder (see README): namespace asimp-pc (the PC: veth asimp0,
 # 198.51.100.1/24) joined to namespace asimp-net (veth asimp1, 198.51.100.2/24), where the
-# stand-in stations A, B and C answer on 198.51.100.128/25. The finder broadcasts on every adapter
+# stand-in stations A, B and C answer on 198.51.100.128/25. asimp-pc's first adapter, veth asimp2,
+# is up with no IPv4 address, as a PC's unconfigured port is. The finder broadcasts on every adapter
 # that is up, so it runs only inside asimp-pc, never in the host's namespace.
 #   stubs/asimp-net.sh up     build nothing; (re)create the namespaces and start the stations
 #   stubs/asimp-net.sh down   stop the stations and remove the namespaces (safe to repeat)
@@ -26,13 +27,16 @@ up)
     set -e
     ip netns add asimp-pc
     ip netns add asimp-net
+    ip link add asimp2 netns asimp-pc type veth peer name asimp3 netns asimp-net
     ip link add asimp0 netns asimp-pc type veth peer name asimp1 netns asimp-net
     ip -n asimp-pc addr add 198.51.100.1/24 broadcast + dev asimp0
     ip -n asimp-pc link set lo up
     ip -n asimp-pc link set asimp0 up
+    ip -n asimp-pc link set asimp2 up
     ip -n asimp-net addr add 198.51.100.2/24 broadcast + dev asimp1
     ip -n asimp-net link set lo up
     ip -n asimp-net link set asimp1 up
+    ip -n asimp-net link set asimp3 up
     ip -n asimp-net route add local 198.51.100.128/25 dev lo
     ip netns exec asimp-net mono "$exe" \
         "name=A,frame=8F,ip=198.51.100.130,mask=255.255.255.0,gw=198.51.100.1,mac=02-00-5E-10-01-30,serial=A0000130,hw=EIO-216,hwid=216,cfg=Basic,cfgid=1,user=Station A,port=75,dip=0x0024" \

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 using Zalrator.Communication.Asimp;
@@ -12,11 +13,13 @@ namespace Zalrator.Tests
     /// <summary>Jobs of the Zalrator library against the stand-in stations (run inside asimp-pc).</summary>
     public class FinderTests
     {
-        internal static AsimpStationInfo[] Search(AsimpBroadcastFinder finder)
+        internal static AsimpStationInfo[] Search(AsimpBroadcastFinder finder, bool cancel = false)
         {
             ManualResetEvent complete = new ManualResetEvent(false);
             finder.SearchComplete += (sender, e) => complete.Set();
             finder.Find();
+            if (cancel)
+                finder.CancelDetect();
             Assert.True(complete.WaitOne(30000), "SearchComplete was not raised");
             return finder.GetStationList();
         }
@@ -32,8 +35,10 @@ namespace Zalrator.Tests
             AsimpBroadcastFinder finder = new AsimpBroadcastFinder();
             int reported = 0;
             finder.FoundStation += (sender, e) => Interlocked.Increment(ref reported);
+            Search(finder, true); // a cancelled search does not stop the next one
             AsimpStationInfo[] list = Search(finder);
 
+            // asimp2, the PC's first adapter, has no IPv4 address and is not searched.
             Assert.Equal(3, list.Length);
             Assert.Equal(3, reported);
             AsimpStationInfo a = ByIp(list, "198.51.100.130");
@@ -48,6 +53,13 @@ namespace Zalrator.Tests
             Assert.Equal("C0000132", ByIp(list, "198.51.100.132").SerialNumber);
             Assert.Same(a, finder.GetStationInfoByMAC(a.MAC));
             Assert.Same(b, finder.GetStationInfoByMAC(b.MAC, "ASIMP0"));
+
+            using (Socket taken = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                taken.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false); // Mono sets it
+                taken.Bind(new IPEndPoint(IPAddress.Parse("198.51.100.1"), 75)); // port 75 in use on the PC
+                Assert.Empty(Search(new AsimpBroadcastFinder()));
+            }
         }
 
         [Fact]

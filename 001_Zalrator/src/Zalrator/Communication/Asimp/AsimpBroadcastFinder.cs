@@ -39,6 +39,7 @@ namespace Zalrator.Communication.Asimp {
         /// alive on exit.
         /// </summary>
         public void Find() {
+            cancelDetect = false;
             Thread t2 = new Thread(BroadcastSend);
             t2.IsBackground = true;
             t2.Start();
@@ -66,12 +67,16 @@ namespace Zalrator.Communication.Asimp {
                     if (adapter.Name.Contains("VirtualBox"))
                         continue;
 
+                    local = null;
                     // If an adapter has several IPv4 addresses, the last one listed wins.
                     foreach (UnicastIPAddressInformation ip in adapter.GetIPProperties().UnicastAddresses) {
                         if (ip.Address.AddressFamily == AddressFamily.InterNetwork) {
                             local = ip.Address;
                         }
                     }
+                    // An adapter without an IPv4 address is not searched.
+                    if (local == null)
+                        continue;
                     Debug.WriteLine("Scanning zalrator device on " + adapter.Name);
 
 
@@ -79,98 +84,106 @@ namespace Zalrator.Communication.Asimp {
                     // The broadcast then leaves through that adapter and replies arrive on the
                     // same port.
                     sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                    sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-                    // DontRoute keeps the broadcast on the directly attached network.
-                    sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
-                    sock.EnableBroadcast = true;
+                    try {
+                        sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
+                        // DontRoute keeps the broadcast on the directly attached network.
+                        sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
+                        sock.EnableBroadcast = true;
 
-                    // If the adapter has no IPv4 address, local still holds the previous adapter's
-                    // address, or null for the first one.
-                    IPEndPoint ep = new IPEndPoint(local, 75);
-                    sock.Bind(ep);
+                        IPEndPoint ep = new IPEndPoint(local, 75);
+                        sock.Bind(ep);
 
-                    // Three sends per mode, each followed by a 0.5 s listening window. That is
-                    // about 1.5 s per mode per adapter, or about 4.5 s per adapter in total.
-                    for (int broadcast = 0; broadcast < 3; broadcast++) {
+                        // Three sends per mode, each followed by a 0.5 s listening window. That is
+                        // about 1.5 s per mode per adapter, or about 4.5 s per adapter in total.
+                        for (int broadcast = 0; broadcast < 3; broadcast++) {
 
-                        switch ((DetectionMode)detectmode) {
-                            case DetectionMode.Frame90obsolete: //obsolete
-                                sendData = WrapAsimpMessage(0, 0x10, 0, 0xFF, 0x90, new byte[2]);
-                                break;
-                            case DetectionMode.Frame8F:
-                                sendData = WrapAsimpMessage(0, 0x10, 0, 0xFF, 0x8F, new byte[2]);
-                                break;
-                            case DetectionMode.Frame8Fbroadcast:
-                                sendData = WrapAsimpMessage(0, 0x20, 0, 0xFF, 0x8F, new byte[2]);
-                                break;
-                        }
+                            switch ((DetectionMode)detectmode) {
+                                case DetectionMode.Frame90obsolete: //obsolete
+                                    sendData = WrapAsimpMessage(0, 0x10, 0, 0xFF, 0x90, new byte[2]);
+                                    break;
+                                case DetectionMode.Frame8F:
+                                    sendData = WrapAsimpMessage(0, 0x10, 0, 0xFF, 0x8F, new byte[2]);
+                                    break;
+                                case DetectionMode.Frame8Fbroadcast:
+                                    sendData = WrapAsimpMessage(0, 0x20, 0, 0xFF, 0x8F, new byte[2]);
+                                    break;
+                            }
 
-                        sock.SendTo(sendData, remote);
-                        Debug.WriteLine("Broadcast listening on " + local.ToString() + " detection mode " + ((DetectionMode)detectmode).ToString());
+                            sock.SendTo(sendData, remote);
+                            Debug.WriteLine("Broadcast listening on " + local.ToString() + " detection mode " + ((DetectionMode)detectmode).ToString());
 
-                        IPEndPoint senderEP = new IPEndPoint(IPAddress.Any, 0);
-                        EndPoint Sender = (EndPoint)senderEP;
+                            IPEndPoint senderEP = new IPEndPoint(IPAddress.Any, 0);
+                            EndPoint Sender = (EndPoint)senderEP;
 
-                        // A station that answers late is still caught, in the next window or the
-                        // next round.
-                        DateTime dto = DateTime.Now.AddSeconds(0.5);
-                        while (true) {
-                            if (cancelDetect)
-                                break;
-                            // Polls every 50 ms instead of blocking in ReceiveFrom, so
-                            // cancellation and the deadline are checked even when nothing arrives.
-                            Thread.Sleep(50);
-                            if (sock.Available > 0) {//přišlo nějaké UDP
-                                byte[] receiveBytes = new byte[1024];
-                                int iLen = sock.ReceiveFrom(receiveBytes, ref Sender);//přišla odpověď
-                                // Our own broadcast comes back to this socket and is skipped.
-                                if (local.Equals(((IPEndPoint)Sender).Address))
-                                    continue;
-                                if (CheckMessage(receiveBytes, iLen)) {
+                            // A station that answers late is still caught, in the next window or the
+                            // next round.
+                            DateTime dto = DateTime.Now.AddSeconds(0.5);
+                            while (true) {
+                                if (cancelDetect)
+                                    break;
+                                // Polls every 50 ms instead of blocking in ReceiveFrom, so
+                                // cancellation and the deadline are checked even when nothing arrives.
+                                Thread.Sleep(50);
+                                if (sock.Available > 0) {//přišlo nějaké UDP
+                                    byte[] receiveBytes = new byte[1024];
+                                    int iLen = sock.ReceiveFrom(receiveBytes, ref Sender);//přišla odpověď
+                                    // Our own broadcast comes back to this socket and is skipped.
+                                    if (local.Equals(((IPEndPoint)Sender).Address))
+                                        continue;
+                                    if (CheckMessage(receiveBytes, iLen)) {
 
-                                    Debug.WriteLine("Receive data from " + Sender.ToString() + " data lenght:" + iLen);
+                                        Debug.WriteLine("Receive data from " + Sender.ToString() + " data lenght:" + iLen);
 
-                                    //zkusime zjistit, zda-li jsme ještě tuto stanici nedetekovali
-                                    byte[] m = new byte[6];
-                                    // The MAC is the six bytes at offset 10: 4 envelope bytes, 4
-                                    // frame header bytes, the status byte at 8, then one more
-                                    // byte.
-                                    Array.Copy(receiveBytes, 10, m, 0, m.Length);
-                                    PhysicalAddress MAC = new PhysicalAddress(m);
-                                    // Stations are told apart by MAC plus adapter name. The same
-                                    // station seen through two adapters is reported twice.
-                                    AsimpStationInfo station = GetStationInfoByMAC(MAC, adapter.Name);
-                                    if (station == null) {
-                                        AsimpStationInfo info = new AsimpStationInfo();
-                                        // Strips the 4-byte envelope. The trailing 2 checksum
-                                        // bytes are kept and go to Parse.
-                                        m = new byte[iLen - 4];
-                                        Array.Copy(receiveBytes, 4, m, 0, m.Length);
+                                        //zkusime zjistit, zda-li jsme ještě tuto stanici nedetekovali
+                                        byte[] m = new byte[6];
+                                        // The MAC is the six bytes at offset 10: 4 envelope bytes, 4
+                                        // frame header bytes, the status byte at 8, then one more
+                                        // byte.
+                                        Array.Copy(receiveBytes, 10, m, 0, m.Length);
+                                        PhysicalAddress MAC = new PhysicalAddress(m);
+                                        // Stations are told apart by MAC plus adapter name. The same
+                                        // station seen through two adapters is reported twice.
+                                        AsimpStationInfo station = GetStationInfoByMAC(MAC, adapter.Name);
+                                        if (station == null) {
+                                            AsimpStationInfo info = new AsimpStationInfo();
+                                            // Strips the 4-byte envelope. The trailing 2 checksum
+                                            // bytes are kept and go to Parse.
+                                            m = new byte[iLen - 4];
+                                            Array.Copy(receiveBytes, 4, m, 0, m.Length);
 
-                                        // If Parse throws, the station is neither added nor
-                                        // reported, and it can be found again on a later reply.
-                                        try {
-                                            info.Parse(m);
-                                            info.DetectionMode = (DetectionMode)detectmode;
-                                            info.Adapter = adapter;
-                                            list.Add(info);
+                                            // If Parse throws, the station is neither added nor
+                                            // reported, and it can be found again on a later reply.
+                                            try {
+                                                info.Parse(m);
+                                                info.DetectionMode = (DetectionMode)detectmode;
+                                                info.Adapter = adapter;
+                                                lock (list)
+                                                    list.Add(info);
 
-                                            System.Diagnostics.Debug.Write("Nalezena stanice:" + info.MAC.ToString());
-                                            OnFoundStation(info);
-                                        }
-                                        catch (Exception) { }
-                                    }//station
+                                                System.Diagnostics.Debug.Write("Nalezena stanice:" + info.MAC.ToString());
+                                                OnFoundStation(info);
+                                            }
+                                            catch (Exception ex) {
+                                                Debug.WriteLine("Station not reported: " + ex.Message);
+                                            }
+                                        }//station
+                                    }
                                 }
-                            }
-                            DateTime now = DateTime.Now;
-                            if (now > dto) {
-                                break;
-                            }
-                        }//while
-                    }//for
-
-                    // Closed before the next adapter so a new socket can bind port 75 again.
-                    sock.Close();
+                                DateTime now = DateTime.Now;
+                                if (now > dto) {
+                                    break;
+                                }
+                            }//while
+                        }//for
+                    }
+                    catch (SocketException ex) {
+                        // For example port 75 already taken on this address: this adapter is skipped.
+                        Debug.WriteLine("Scanning on " + adapter.Name + " failed: " + ex.Message);
+                    }
+                    finally {
+                        // Closed before the next adapter so a new socket can bind port 75 again.
+                        sock.Close();
+                    }
                     if (cancelDetect)
                         break;
                 }
@@ -301,46 +314,50 @@ namespace Zalrator.Communication.Asimp {
             EndPoint Sender;
 
             Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            IPEndPoint remote = new IPEndPoint(oldip, 75);
-            sock.SendTo(data, remote);
+            try {
+                IPEndPoint remote = new IPEndPoint(oldip, 75);
+                sock.SendTo(data, remote);
 
-            Thread.Sleep(1500);//delay aby se prepsalo
+                Thread.Sleep(1500);//delay aby se prepsalo
 
-            // ReceiveFrom overwrites Sender with the actual source, so this preset does not
-            // restrict which datagram is accepted.
-            if (ip != null) {
-                IPEndPoint ip2 = new IPEndPoint(ip, 75);
-                Sender = (EndPoint)ip2;
-            } else
-                Sender = (EndPoint)remote;
+                // ReceiveFrom overwrites Sender with the actual source, so this preset does not
+                // restrict which datagram is accepted.
+                if (ip != null) {
+                    IPEndPoint ip2 = new IPEndPoint(ip, 75);
+                    Sender = (EndPoint)ip2;
+                } else
+                    Sender = (EndPoint)remote;
 
-            // Environment.TickCount differences stay correct across the counter's wraparound
-            // because the subtraction is done in int.
-            int timestart = Environment.TickCount;
-            while (true) {
-                Thread.Sleep(50);
-                if (sock.Available > 0) {//přišlo nějaké UDP
-                    byte[] receiveBytes = new byte[1024];
-                    int iLen = sock.ReceiveFrom(receiveBytes, ref Sender);
+                // Environment.TickCount differences stay correct across the counter's wraparound
+                // because the subtraction is done in int.
+                int timestart = Environment.TickCount;
+                while (true) {
+                    Thread.Sleep(50);
+                    if (sock.Available > 0) {//přišlo nějaké UDP
+                        byte[] receiveBytes = new byte[1024];
+                        int iLen = sock.ReceiveFrom(receiveBytes, ref Sender);
 
-                    if (CheckMessage(receiveBytes, iLen)) {
-                        b = new byte[iLen - 4];
-                        Array.Copy(receiveBytes, 4, b, 0, b.Length - 4);
-                    } else {
-                        b = new byte[Math.Max(iLen - 4, 0)];
-                        Array.Copy(receiveBytes, 4, b, 0, Math.Max(b.Length - 4, 0));
-                        System.Diagnostics.Debug.Write("Nepotvrzená odpověď!");//taková stanice mmožná existuje
+                        if (CheckMessage(receiveBytes, iLen)) {
+                            b = new byte[iLen - 4];
+                            Array.Copy(receiveBytes, 4, b, 0, b.Length);
+                        } else {
+                            b = new byte[Math.Max(iLen - 4, 0)];
+                            Array.Copy(receiveBytes, 4, b, 0, b.Length);
+                            System.Diagnostics.Debug.Write("Nepotvrzená odpověď!");//taková stanice mmožná existuje
+                        }
+
+                        break;
                     }
-
-                    break;
-                }
-                int timefinal = Environment.TickCount - timestart;
-                if (timefinal > 1000) {
-                    System.Diagnostics.Debug.WriteLine("Timeout");
-                    break;
+                    int timefinal = Environment.TickCount - timestart;
+                    if (timefinal > 1000) {
+                        System.Diagnostics.Debug.WriteLine("Timeout");
+                        break;
+                    }
                 }
             }
-            sock.Close();
+            finally {
+                sock.Close();
+            }
             return b;
         }
 
@@ -369,46 +386,50 @@ namespace Zalrator.Communication.Asimp {
 
             IPEndPoint ep = new IPEndPoint(local, 75);
             Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);//povolime broadcast
-            sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
-            sock.EnableBroadcast = true;
-            sock.Bind(ep);
+            try {
+                sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);//povolime broadcast
+                sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
+                sock.EnableBroadcast = true;
+                sock.Bind(ep);
 
-            sock.SendTo(data, remote);
+                sock.SendTo(data, remote);
 
-            if (ip != null) {
-                IPEndPoint ip2 = new IPEndPoint(ip, 75);
-                Sender = (EndPoint)ip2;
-            } else
-                Sender = (EndPoint)remote;
+                if (ip != null) {
+                    IPEndPoint ip2 = new IPEndPoint(ip, 75);
+                    Sender = (EndPoint)ip2;
+                } else
+                    Sender = (EndPoint)remote;
 
-            int timestart = Environment.TickCount;
-            while (true) {
-                Thread.Sleep(50);
-                if (sock.Available > 0) {//přišlo nějaké UDP
-                    byte[] receiveBytes = new byte[1024];
-                    int iLen = sock.ReceiveFrom(receiveBytes, ref Sender);
+                int timestart = Environment.TickCount;
+                while (true) {
+                    Thread.Sleep(50);
+                    if (sock.Available > 0) {//přišlo nějaké UDP
+                        byte[] receiveBytes = new byte[1024];
+                        int iLen = sock.ReceiveFrom(receiveBytes, ref Sender);
 
-                    if (local.Equals(((IPEndPoint)Sender).Address))
-                        continue;
+                        if (local.Equals(((IPEndPoint)Sender).Address))
+                            continue;
 
-                    if (CheckMessage(receiveBytes, iLen)) {
-                        b = new byte[iLen - 4];
-                        Array.Copy(receiveBytes, 4, b, 0, b.Length - 4);
-                    } else {
-                        b = new byte[Math.Max(iLen - 4, 0)];
-                        Array.Copy(receiveBytes, 4, b, 0, Math.Max(b.Length - 4, 0));
-                        System.Diagnostics.Debug.Write("Nepotvrzená odpověď!");//taková stanice mmožná existuje
+                        if (CheckMessage(receiveBytes, iLen)) {
+                            b = new byte[iLen - 4];
+                            Array.Copy(receiveBytes, 4, b, 0, b.Length);
+                        } else {
+                            b = new byte[Math.Max(iLen - 4, 0)];
+                            Array.Copy(receiveBytes, 4, b, 0, b.Length);
+                            System.Diagnostics.Debug.Write("Nepotvrzená odpověď!");//taková stanice mmožná existuje
+                        }
+                        break;
                     }
-                    break;
-                }
-                int timefinal = Environment.TickCount - timestart;
-                if (timefinal > 1000) {
-                    System.Diagnostics.Debug.WriteLine("Timeout");
-                    break;
+                    int timefinal = Environment.TickCount - timestart;
+                    if (timefinal > 1000) {
+                        System.Diagnostics.Debug.WriteLine("Timeout");
+                        break;
+                    }
                 }
             }
-            sock.Close();
+            finally {
+                sock.Close();
+            }
             return b;
         }
 
@@ -533,7 +554,7 @@ namespace Zalrator.Communication.Asimp {
         /// Reads an unsigned 16-bit value, little-endian. For example, bytes 34 12 give 0x1234.
         /// </summary>
         public static ushort GetDataWord(int index, byte[] data) {
-            if ((index + 1) > data.Length)
+            if ((index + 2) > data.Length)
                 throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index);
 
             unionInt u = new unionInt();
@@ -547,7 +568,7 @@ namespace Zalrator.Communication.Asimp {
         /// give -2.
         /// </summary>
         public static int GetDataInt(int index, byte[] data) {
-            if ((index + 1) > data.Length)
+            if ((index + 2) > data.Length)
                 throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index);
 
             unionInt u = new unionInt();
@@ -563,7 +584,7 @@ namespace Zalrator.Communication.Asimp {
         /// order.
         /// </summary>
         public static uint GetDataDWord(int index, byte[] data) {
-            if ((index + 3) > data.Length)
+            if ((index + 4) > data.Length)
                 throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index);
 
             MyUnion u = new MyUnion();
@@ -575,7 +596,7 @@ namespace Zalrator.Communication.Asimp {
         }
 
         public static int GetDataLong(int index, byte[] data) {
-            if ((index + 3) > data.Length)
+            if ((index + 4) > data.Length)
                 throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index);
 
             MyUnion u = new MyUnion();
@@ -587,7 +608,7 @@ namespace Zalrator.Communication.Asimp {
         }
 
         public static float GetDataFloat(int index, byte[] data) {
-            if ((index + 3) > data.Length)
+            if ((index + 4) > data.Length)
                 throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index);
 
             MyUnion u = new MyUnion();
@@ -603,7 +624,7 @@ namespace Zalrator.Communication.Asimp {
         /// precision. For example, 86400 gives 2000-01-02. The DateTime Kind is Unspecified.
         /// </summary>
         public static DateTime GetDataDateTime(int index, byte[] data) {
-            if ((index + 3) > data.Length)
+            if ((index + 4) > data.Length)
                 throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index);
             DateTime dt0 = new DateTime(2000, 01, 01, 0, 0, 0);
 
@@ -638,19 +659,21 @@ namespace Zalrator.Communication.Asimp {
         public delegate void SearchCompleteEventHandler(object sender, EventArgs e);
 
         public AsimpStationInfo GetStationInfoByMAC(PhysicalAddress mac) {
-            foreach (AsimpStationInfo info in list) {
-                if (info.MAC.Equals(mac))
-                    return info;
-            }
+            lock (list)
+                foreach (AsimpStationInfo info in list) {
+                    if (info.MAC.Equals(mac))
+                        return info;
+                }
             return null;
         }
 
         public AsimpStationInfo GetStationInfoByMAC(PhysicalAddress mac, string adapter) {
-            foreach (AsimpStationInfo info in list) {
-                // The adapter name is compared case-insensitively.
-                if (info.MAC.Equals(mac) && info.Adapter.Name.ToUpper() == adapter.ToUpper())
-                    return info;
-            }
+            lock (list)
+                foreach (AsimpStationInfo info in list) {
+                    // The adapter name is compared case-insensitively.
+                    if (info.MAC.Equals(mac) && info.Adapter.Name.ToUpper() == adapter.ToUpper())
+                        return info;
+                }
             return null;
         }
 
@@ -658,7 +681,8 @@ namespace Zalrator.Communication.Asimp {
         /// Returns a snapshot. The worker thread may still be adding to list.
         /// </summary>
         public AsimpStationInfo[] GetStationList() {
-            return list.ToArray();
+            lock (list)
+                return list.ToArray();
         }
 
         public void OnSearchComplete() {
