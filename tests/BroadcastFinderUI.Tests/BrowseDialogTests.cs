@@ -4,8 +4,10 @@ using System.ComponentModel;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Windows.Forms;
 using Xunit;
+using Zalrator.Communication.Asimp;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -28,6 +30,15 @@ namespace BroadcastFinderUI.Tests
                     b.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
                 Assert.Equal("75", Ui.Select(dialog, "198.51.100.130").SubItems[5].Text);
                 Assert.Contains("asimp0  198.51.100.1", b.ToolTipText);
+
+                using (Socket taken = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                {
+                    taken.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false); // Mono sets it
+                    taken.Bind(new IPEndPoint(IPAddress.Parse("198.51.100.1"), 75)); // port 75 in use on the PC
+                    Ui.Field<Button>(dialog, "button2").PerformClick();
+                    Ui.WaitSearched(dialog);
+                    Assert.Empty(list.Items);
+                }
             }
         }
 
@@ -41,6 +52,14 @@ namespace BroadcastFinderUI.Tests
                 Ui.Call(dialog, "Form1_KeyDown", dialog, new KeyEventArgs(Keys.Escape));
                 Ui.WaitSearched(dialog);
                 Assert.True(Environment.TickCount - start < 3000, "the search ran on");
+
+                // the cancelled finder searches in full when asked again
+                AsimpBroadcastFinder finder = Ui.Field<AsimpBroadcastFinder>(dialog, "finder");
+                System.Threading.ManualResetEvent complete = new System.Threading.ManualResetEvent(false);
+                finder.SearchComplete += (sender, e) => complete.Set();
+                finder.Find();
+                Assert.True(complete.WaitOne(30000));
+                Assert.Equal(3, finder.GetStationList().Length);
             }
         }
 

@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -32,6 +34,15 @@ namespace BroadcastFinderUI.Tests
                 using (EthernetStationBrowseDialog dialog = new EthernetStationBrowseDialog(false))
                     Assert.Equal("Refresh", Ui.Field<Button>(dialog, "button2").Text);
                 Assert.Equal("No network is available.", NoNetMessage());
+
+                // no IdeLanguage, and the UI culture is the invariant one (Mono under LANG=C): English
+                File.WriteAllText(Path.Combine(home, "DetStudio", "IdePreferences.xml"), "<IdePreferences/>");
+                Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
+                using (EthernetStationBrowseDialog dialog = Ui.ShowSearched())
+                {
+                    Assert.Equal("Refresh", Ui.Field<Button>(dialog, "button2").Text);
+                    Assert.Equal(3, Ui.Field<ListView>(dialog, "listView1").Items.Count);
+                }
             }
             finally
             {

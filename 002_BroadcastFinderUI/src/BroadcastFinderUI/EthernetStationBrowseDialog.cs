@@ -54,7 +54,7 @@ namespace BroadcastFinderUI
                 XmlDocument xd = new XmlDocument();
                 try
                 {
-                    xd.Load(new StreamReader(ideprefs));
+                    using (StreamReader reader = new StreamReader(ideprefs)) xd.Load(reader);
                     XmlNode idePerf = xd.SelectSingleNode("IdePreferences");
                     if(idePerf!=null)
                     {
@@ -157,9 +157,9 @@ namespace BroadcastFinderUI
         private void finder_FoundStation(object sender, AsimpStationInfoEventArgs e)
         {
             // This handler may run off the UI thread (see AddToListView), where the UI culture set
-            // in the constructor does not apply. Setting it here makes the Strings lookups below
-            // use lang.
-            Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(lang);
+            // in the constructor does not apply. Setting it here as the constructor does (Czech
+            // for "cs", else English) makes the Strings lookups below use lang.
+            Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(lang == "cs" ? "cs" : "en");
             e.info.Port = finder.GetStationPort(e.info); 
 
             ListViewItem item = new ListViewItem(e.info.HwStrg);
@@ -687,7 +687,7 @@ namespace BroadcastFinderUI
                     Debug.WriteLine("DIP read timeout: " + req.NAK.ToString());
                     MessageBox.Show(Strings.Msg_Dip_timeout, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
-                else if (req.Result == AsimpResult.aresNAK)
+                else if (req.Result == AsimpResult.aresNAK && req.NAK != AsimpNAK.Busy)
                 {
                     MessageBox.Show(Strings.Msg_Dip_NAK, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }

@@ -199,6 +199,7 @@ namespace Zalrator.Communication.Asimp
         #region Find
         public void Find()
         {
+            cancelDetect = false;
             Thread thrd = new Thread(BroadcastSend);
             thrd.IsBackground = true;
             thrd.Start();
@@ -240,65 +241,76 @@ namespace Zalrator.Communication.Asimp
             byte[] data2Send = new byte[2];
             // get information
             sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);        
-            sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
-            if (iep1.Address == IPAddress.Broadcast) sock.EnableBroadcast = true;
-            sock.Bind(iepLocal);
-            for (int i = 0; i < 3; ++i)
-            {                
-                switch (mode)
-                {
-                    case DetectionMode.Frame90obsolete:
-                        data2Send = WrapAsimpMessage(0, 0x10, 0, 0xff, 0x90, new byte[2]);
-                        break;
-                    case DetectionMode.Frame8F:
-                        data2Send = WrapAsimpMessage(0, 0x10, 0, 0xff, 0x8f, new byte[2]);
-                        break;
-                    case DetectionMode.Frame8Fbroadcast:
-                        data2Send = WrapAsimpMessage(0, 0x20, 0, 0xff, 0x8F, new byte[2]);
-                        break;                    
-                }
-                sock.SendTo(data2Send, iep1);
-                IPEndPoint iepAny = new IPEndPoint(IPAddress.Any, 0);
-                EndPoint epAny = iepAny;
-                DateTime dtEnd = DateTime.Now.AddSeconds(0.5);
-                while (true)
-                {
-                    if (cancelDetect) break;
-                    Thread.Sleep(10);
-                    if (sock.Available > 0)
+            try
+            {
+                sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
+                if (iep1.Address == IPAddress.Broadcast) sock.EnableBroadcast = true;
+                sock.Bind(iepLocal);
+                for (int i = 0; i < 3; ++i)
+                {                
+                    switch (mode)
                     {
-                        byte[] bytes = new byte[1024];
-                        int iLen = sock.ReceiveFrom(bytes, ref epAny);
-                        if (iepLocal.Address.Equals(((IPEndPoint)epAny).Address)) continue;
-                        if (CheckMessage(bytes, iLen) && iLen > 20)
+                        case DetectionMode.Frame90obsolete:
+                            data2Send = WrapAsimpMessage(0, 0x10, 0, 0xff, 0x90, new byte[2]);
+                            break;
+                        case DetectionMode.Frame8F:
+                            data2Send = WrapAsimpMessage(0, 0x10, 0, 0xff, 0x8f, new byte[2]);
+                            break;
+                        case DetectionMode.Frame8Fbroadcast:
+                            data2Send = WrapAsimpMessage(0, 0x20, 0, 0xff, 0x8F, new byte[2]);
+                            break;                    
+                    }
+                    sock.SendTo(data2Send, iep1);
+                    IPEndPoint iepAny = new IPEndPoint(IPAddress.Any, 0);
+                    EndPoint epAny = iepAny;
+                    DateTime dtEnd = DateTime.Now.AddSeconds(0.5);
+                    while (true)
+                    {
+                        if (cancelDetect) break;
+                        Thread.Sleep(10);
+                        if (sock.Available > 0)
                         {
-                            byte[] macbytes = new byte[6];
-                            Array.Copy(bytes, 10, macbytes, 0, macbytes.Length);
-                            PhysicalAddress pa = new PhysicalAddress(macbytes);                            
-                            AsimpStationInfo item = GetStationInfoByMAC(pa, adapter.Name);
-                            if (item == null)
+                            byte[] bytes = new byte[1024];
+                            int iLen = sock.ReceiveFrom(bytes, ref epAny);
+                            if (iepLocal.Address.Equals(((IPEndPoint)epAny).Address)) continue;
+                            if (CheckMessage(bytes, iLen) && iLen > 20)
                             {
-                                AsimpStationInfo info = new AsimpStationInfo();
-                                macbytes = new byte[iLen - 4];
-                                Array.Copy(bytes, 4, macbytes, 0, macbytes.Length);
-                                try
+                                byte[] macbytes = new byte[6];
+                                Array.Copy(bytes, 10, macbytes, 0, macbytes.Length);
+                                PhysicalAddress pa = new PhysicalAddress(macbytes);                            
+                                AsimpStationInfo item = GetStationInfoByMAC(pa, adapter.Name);
+                                if (item == null)
                                 {
-                                    info.Parse(macbytes);
-                                    info.DetectionMode = mode;
-                                    info.Adapter = adapter;
-                                    info.Port = ((IPEndPoint)epAny).Port;
-                                    list.Add(info);
-                                    OnFoundStation(info);
+                                    AsimpStationInfo info = new AsimpStationInfo();
+                                    macbytes = new byte[iLen - 4];
+                                    Array.Copy(bytes, 4, macbytes, 0, macbytes.Length);
+                                    try
+                                    {
+                                        info.Parse(macbytes);
+                                        info.DetectionMode = mode;
+                                        info.Adapter = adapter;
+                                        info.Port = ((IPEndPoint)epAny).Port;
+                                        lock (list) list.Add(info);
+                                        OnFoundStation(info);
+                                    }
+                                    catch (Exception ex) { Debug.WriteLine("Station not reported: " + ex.Message); }
                                 }
-                                catch (Exception) { }
                             }
                         }
-                    }
-                    DateTime dtNow = DateTime.Now;
-                    if (dtNow > dtEnd) break;
-                }                              
+                        DateTime dtNow = DateTime.Now;
+                        if (dtNow > dtEnd) break;
+                    }                              
+                }
             }
-            sock.Close();
+            catch (SocketException ex)
+            {
+                // e.g. the port is already taken on this address: this adapter is skipped in this mode
+                Debug.WriteLine("Detection on " + adapter.Name + " failed: " + ex.Message);
+            }
+            finally
+            {
+                sock.Close();
+            }
         }
 #endregion
 
@@ -387,65 +399,71 @@ namespace Zalrator.Communication.Asimp
             int TimeOut = 1000;
             EndPoint epLocal;
             Socket sockW = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            IPEndPoint iepOld = new IPEndPoint(oldip, ipPort);
-            if (ip != null)
+            try
             {
-                IPEndPoint end = new IPEndPoint(ip, ipPort);
-                epLocal = (EndPoint)end;
-            }
-            else epLocal = (EndPoint)iepOld;            
-            sockW.SendTo(data, iepOld);
-            int tStart = Environment.TickCount;
-            while (true)
-            {
-                Thread.Sleep(5);
-                if (sockW.Available > 0)
+                IPEndPoint iepOld = new IPEndPoint(oldip, ipPort);
+                if (ip != null)
                 {
-                    byte[] bytes = new byte[2048];
-                    int read;
-                    try
+                    IPEndPoint end = new IPEndPoint(ip, ipPort);
+                    epLocal = (EndPoint)end;
+                }
+                else epLocal = (EndPoint)iepOld;            
+                sockW.SendTo(data, iepOld);
+                int tStart = Environment.TickCount;
+                while (true)
+                {
+                    Thread.Sleep(5);
+                    if (sockW.Available > 0)
                     {
-                        read = sockW.ReceiveFrom(bytes, ref epLocal);                        
-                    }
-                    catch (SocketException)
-                    {
-                        continue;
-                    }
-                    catch (ArgumentException)
-                    {
-                        continue;
-                    }
-                    catch
-                    {
-                        continue;
-                    }
-                    if (read < 4) continue;
-                    Debug.WriteLine("Receive " + epLocal.ToString());
-                    for (int i = 0; i < read; ++i) Debug.Write(bytes[i].ToString("X2") + ",");
-                    if (CheckMessage(bytes, read))
-                    {
-                        received = new byte[read - 4 - 2];  // response is 4 bytes + request
-                        Array.Copy(bytes, 4, received, 0, received.Length);
+                        byte[] bytes = new byte[2048];
+                        int read;
+                        try
+                        {
+                            read = sockW.ReceiveFrom(bytes, ref epLocal);                        
+                        }
+                        catch (SocketException)
+                        {
+                            continue;
+                        }
+                        catch (ArgumentException)
+                        {
+                            continue;
+                        }
+                        catch
+                        {
+                            continue;
+                        }
+                        if (read < 4) continue;
+                        Debug.WriteLine("Receive " + epLocal.ToString());
+                        for (int i = 0; i < read; ++i) Debug.Write(bytes[i].ToString("X2") + ",");
+                        if (CheckMessage(bytes, read))
+                        {
+                            received = new byte[read - 4 - 2];  // response is 4 bytes + request
+                            Array.Copy(bytes, 4, received, 0, received.Length);
+                        }
+                        else
+                        {
+                            received = new byte[read - 4];  // response is 4 bytes + request
+                            Array.Copy(bytes, 4, received, 0, received.Length);
+                            Debug.Write("Nepotvrzená odpověď!");
+                        }
+                        break;
                     }
                     else
                     {
-                        received = new byte[read - 4];  // response is 4 bytes + request
-                        Array.Copy(bytes, 4, received, 0, received.Length);
-                        Debug.Write("Nepotvrzená odpověď!");
-                    }
-                    break;
-                }
-                else
-                {
-                    int tActual = Environment.TickCount - tStart;
-                    if (tActual > TimeOut)
-                    {
-                        Debug.WriteLine("Timeout");
-                        break;
+                        int tActual = Environment.TickCount - tStart;
+                        if (tActual > TimeOut)
+                        {
+                            Debug.WriteLine("Timeout");
+                            break;
+                        }
                     }
                 }
             }
-            sockW.Close();
+            finally
+            {
+                sockW.Close();
+            }
             return received;
         }
 
@@ -466,51 +484,57 @@ namespace Zalrator.Communication.Asimp
             }
             IPEndPoint iepLocal = new IPEndPoint(sourceIp,ipPort);
             Socket sockW = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            sockW.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-            sockW.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
-            sockW.EnableBroadcast = true;
-            sockW.Bind(iepLocal);
-            sockW.SendTo(data, iepBroadcast);
-            if (ip != null)
+            try
             {
-                IPEndPoint end = new IPEndPoint(ip, ipPort);
-                epLocal = (EndPoint)end;
-            }
-            else epLocal = (EndPoint)iepBroadcast;            
-            int tStart = Environment.TickCount;
-            while (true)
-            {
-                Thread.Sleep(50);
-                if (sockW.Available > 0)
+                sockW.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
+                sockW.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
+                sockW.EnableBroadcast = true;
+                sockW.Bind(iepLocal);
+                sockW.SendTo(data, iepBroadcast);
+                if (ip != null)
                 {
-                    byte[] bytes = new byte[1024];
-                    int read = sockW.ReceiveFrom(bytes, ref epLocal);                    
-                    if (sourceIp.Equals(((IPEndPoint)epLocal).Address)) continue;
-                    if (read < 8) continue;
-                    if (CheckMessage(bytes, read))
+                    IPEndPoint end = new IPEndPoint(ip, ipPort);
+                    epLocal = (EndPoint)end;
+                }
+                else epLocal = (EndPoint)iepBroadcast;            
+                int tStart = Environment.TickCount;
+                while (true)
+                {
+                    Thread.Sleep(50);
+                    if (sockW.Available > 0)
                     {
-                        received = new byte[read - 4];  // response is 4 bytes + request
-                        Array.Copy(bytes, 4, received, 0, received.Length - 4);
+                        byte[] bytes = new byte[1024];
+                        int read = sockW.ReceiveFrom(bytes, ref epLocal);                    
+                        if (sourceIp.Equals(((IPEndPoint)epLocal).Address)) continue;
+                        if (read < 8) continue;
+                        if (CheckMessage(bytes, read))
+                        {
+                            received = new byte[read - 4];  // response is 4 bytes + request
+                            Array.Copy(bytes, 4, received, 0, received.Length);
+                        }
+                        else
+                        {
+                            received = new byte[read - 4];  // response is 4 bytes + request
+                            Array.Copy(bytes, 4, received, 0, received.Length);
+                            Debug.Write("Nepotvrzená odpověď!");
+                        }
+                        break;
                     }
                     else
                     {
-                        received = new byte[read - 4];  // response is 4 bytes + request
-                        Array.Copy(bytes, 4, received, 0, received.Length - 4);
-                        Debug.Write("Nepotvrzená odpověď!");
-                    }
-                    break;
-                }
-                else
-                {
-                    int tActual = Environment.TickCount - tStart;
-                    if (tActual > TimeOut)
-                    {
-                        Debug.WriteLine("Timeout");
-                        break;
+                        int tActual = Environment.TickCount - tStart;
+                        if (tActual > TimeOut)
+                        {
+                            Debug.WriteLine("Timeout");
+                            break;
+                        }
                     }
                 }
             }
-            sockW.Close();
+            finally
+            {
+                sockW.Close();
+            }
             return received;
         }
 
@@ -558,7 +582,7 @@ namespace Zalrator.Communication.Asimp
 
         public static UInt16 GetDataWord(int index, byte[] data)
         {
-            if ((index + 1) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
+            if ((index + 2) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
             unionInt v = new unionInt();
             v.b0 = data[index];
             v.b1 = data[index + 1];
@@ -567,7 +591,7 @@ namespace Zalrator.Communication.Asimp
 
         public static int GetDataInt(int index, byte[] data)
         {
-            if ((index + 1) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
+            if ((index + 2) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
             unionInt v = new unionInt();
             v.b0 = data[index + 1];
             v.b1 = data[index];
@@ -576,7 +600,7 @@ namespace Zalrator.Communication.Asimp
 
         public static UInt32 GetDataDWord(int index, byte[] data)
         {
-            if ((index + 3) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
+            if ((index + 4) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
             MyUnion v = new MyUnion();
             v.b0 = data[index];
             v.b1 = data[index + 1];
@@ -587,7 +611,7 @@ namespace Zalrator.Communication.Asimp
 
         public static int GetDataLong(int index, byte[] data)
         {
-            if ((index + 3) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
+            if ((index + 4) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
             MyUnion v = new MyUnion();
             v.b0 = data[index];
             v.b1 = data[index + 1];
@@ -598,7 +622,7 @@ namespace Zalrator.Communication.Asimp
 
         public static float GetDataFloat(int index, byte[] data)
         {
-            if ((index + 3) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
+            if ((index + 4) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
             MyUnion v = new MyUnion();
             v.b0 = data[index];
             v.b1 = data[index + 1];
@@ -609,7 +633,7 @@ namespace Zalrator.Communication.Asimp
 
         public static DateTime GetDataDateTime(int index, byte[] data)
         {
-            if ((index + 3) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
+            if ((index + 4) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
             DateTime date = new DateTime(2000, 1, 1, 0, 0, 0);
             UInt32 st = GetDataDWord(index, data);
             DateTime dt = date.AddSeconds(st);
@@ -631,19 +655,19 @@ namespace Zalrator.Communication.Asimp
 
         public AsimpStationInfo GetStationInfoByMAC(PhysicalAddress mac)
         {
-            foreach (AsimpStationInfo info in list) if (info.MAC.Equals(mac)) return info;
+            lock (list) foreach (AsimpStationInfo info in list) if (info.MAC.Equals(mac)) return info;
             return null;
         }
 
         public AsimpStationInfo GetStationInfoByMAC(PhysicalAddress mac, string adapter)
         {
-            foreach (AsimpStationInfo info in list) if (info.MAC.Equals(mac) && info.Adapter.Name.ToUpper() == adapter.ToUpper()) return info;
+            lock (list) foreach (AsimpStationInfo info in list) if (info.MAC.Equals(mac) && info.Adapter.Name.ToUpper() == adapter.ToUpper()) return info;
             return null;
         }
 
         public AsimpStationInfo[] GetStationList()
         {
-            return list.ToArray();
+            lock (list) return list.ToArray();
         }
 
         public void OnSearchComplete()
