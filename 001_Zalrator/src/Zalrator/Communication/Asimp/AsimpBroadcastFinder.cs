@@ -40,9 +40,9 @@ namespace Zalrator.Communication.Asimp {
         /// </summary>
         public void Find() {
             cancelDetect = false;
-            Thread t2 = new Thread(BroadcastSend);
-            t2.IsBackground = true;
-            t2.Start();
+            Thread thread = new Thread(BroadcastSend);
+            thread.IsBackground = true;
+            thread.Start();
         }
 
         private Socket sock;
@@ -57,7 +57,7 @@ namespace Zalrator.Communication.Asimp {
             // Enum.GetValues orders members by value, so the modes run in declaration order:
             // Frame8Fbroadcast, then Frame8F, then Frame90obsolete. Each adapter is probed in
             // every mode.
-            foreach (var detectmode in Enum.GetValues(typeof(DetectionMode))) {
+            foreach (DetectionMode detectmode in Enum.GetValues(typeof(DetectionMode))) {
                 //znajdeme lokální IP (odesílatele)
                 foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces()) {
                     if (adapter.OperationalStatus != OperationalStatus.Up)
@@ -97,7 +97,7 @@ namespace Zalrator.Communication.Asimp {
                         // about 1.5 s per mode per adapter, or about 4.5 s per adapter in total.
                         for (int broadcast = 0; broadcast < 3; broadcast++) {
 
-                            switch ((DetectionMode)detectmode) {
+                            switch (detectmode) {
                                 case DetectionMode.Frame90obsolete: //obsolete
                                     sendData = WrapAsimpMessage(0, 0x10, 0, 0xFF, 0x90, new byte[2]);
                                     break;
@@ -110,10 +110,9 @@ namespace Zalrator.Communication.Asimp {
                             }
 
                             sock.SendTo(sendData, remote);
-                            Debug.WriteLine("Broadcast listening on " + local.ToString() + " detection mode " + ((DetectionMode)detectmode).ToString());
+                            Debug.WriteLine("Broadcast listening on " + local + " detection mode " + detectmode);
 
-                            IPEndPoint senderEP = new IPEndPoint(IPAddress.Any, 0);
-                            EndPoint Sender = (EndPoint)senderEP;
+                            EndPoint Sender = new IPEndPoint(IPAddress.Any, 0);
 
                             // A station that answers late is still caught, in the next window or the
                             // next round.
@@ -132,15 +131,15 @@ namespace Zalrator.Communication.Asimp {
                                         continue;
                                     if (CheckMessage(receiveBytes, iLen)) {
 
-                                        Debug.WriteLine("Receive data from " + Sender.ToString() + " data lenght:" + iLen);
+                                        Debug.WriteLine("Receive data from " + Sender + " data lenght:" + iLen);
 
                                         //zkusime zjistit, zda-li jsme ještě tuto stanici nedetekovali
-                                        byte[] m = new byte[6];
+                                        byte[] macBytes = new byte[6];
                                         // The MAC is the six bytes at offset 10: 4 envelope bytes, 4
                                         // frame header bytes, the status byte at 8, then one more
                                         // byte.
-                                        Array.Copy(receiveBytes, 10, m, 0, m.Length);
-                                        PhysicalAddress MAC = new PhysicalAddress(m);
+                                        Array.Copy(receiveBytes, 10, macBytes, 0, macBytes.Length);
+                                        PhysicalAddress MAC = new PhysicalAddress(macBytes);
                                         // Stations are told apart by MAC plus adapter name. The same
                                         // station seen through two adapters is reported twice.
                                         AsimpStationInfo station = GetStationInfoByMAC(MAC, adapter.Name);
@@ -148,19 +147,19 @@ namespace Zalrator.Communication.Asimp {
                                             AsimpStationInfo info = new AsimpStationInfo();
                                             // Strips the 4-byte envelope. The trailing 2 checksum
                                             // bytes are kept and go to Parse.
-                                            m = new byte[iLen - 4];
-                                            Array.Copy(receiveBytes, 4, m, 0, m.Length);
+                                            byte[] frame = new byte[iLen - 4];
+                                            Array.Copy(receiveBytes, 4, frame, 0, frame.Length);
 
                                             // If Parse throws, the station is neither added nor
                                             // reported, and it can be found again on a later reply.
                                             try {
-                                                info.Parse(m);
-                                                info.DetectionMode = (DetectionMode)detectmode;
+                                                info.Parse(frame);
+                                                info.DetectionMode = detectmode;
                                                 info.Adapter = adapter;
                                                 lock (list)
                                                     list.Add(info);
 
-                                                System.Diagnostics.Debug.Write("Nalezena stanice:" + info.MAC.ToString());
+                                                Debug.Write("Nalezena stanice:" + info.MAC);
                                                 OnFoundStation(info);
                                             }
                                             catch (Exception ex) {
@@ -169,8 +168,7 @@ namespace Zalrator.Communication.Asimp {
                                         }//station
                                     }
                                 }
-                                DateTime now = DateTime.Now;
-                                if (now > dto) {
+                                if (DateTime.Now > dto) {
                                     break;
                                 }
                             }//while
@@ -322,11 +320,10 @@ namespace Zalrator.Communication.Asimp {
 
                 // ReceiveFrom overwrites Sender with the actual source, so this preset does not
                 // restrict which datagram is accepted.
-                if (ip != null) {
-                    IPEndPoint ip2 = new IPEndPoint(ip, 75);
-                    Sender = (EndPoint)ip2;
-                } else
-                    Sender = (EndPoint)remote;
+                if (ip != null)
+                    Sender = new IPEndPoint(ip, 75);
+                else
+                    Sender = remote;
 
                 // Environment.TickCount differences stay correct across the counter's wraparound
                 // because the subtraction is done in int.
@@ -343,14 +340,13 @@ namespace Zalrator.Communication.Asimp {
                         } else {
                             b = new byte[Math.Max(iLen - 4, 0)];
                             Array.Copy(receiveBytes, 4, b, 0, b.Length);
-                            System.Diagnostics.Debug.Write("Nepotvrzená odpověď!");//taková stanice mmožná existuje
+                            Debug.Write("Nepotvrzená odpověď!");//taková stanice mmožná existuje
                         }
 
                         break;
                     }
-                    int timefinal = Environment.TickCount - timestart;
-                    if (timefinal > 1000) {
-                        System.Diagnostics.Debug.WriteLine("Timeout");
+                    if (Environment.TickCount - timestart > 1000) {
+                        Debug.WriteLine("Timeout");
                         break;
                     }
                 }
@@ -394,11 +390,10 @@ namespace Zalrator.Communication.Asimp {
 
                 sock.SendTo(data, remote);
 
-                if (ip != null) {
-                    IPEndPoint ip2 = new IPEndPoint(ip, 75);
-                    Sender = (EndPoint)ip2;
-                } else
-                    Sender = (EndPoint)remote;
+                if (ip != null)
+                    Sender = new IPEndPoint(ip, 75);
+                else
+                    Sender = remote;
 
                 int timestart = Environment.TickCount;
                 while (true) {
@@ -416,13 +411,12 @@ namespace Zalrator.Communication.Asimp {
                         } else {
                             b = new byte[Math.Max(iLen - 4, 0)];
                             Array.Copy(receiveBytes, 4, b, 0, b.Length);
-                            System.Diagnostics.Debug.Write("Nepotvrzená odpověď!");//taková stanice mmožná existuje
+                            Debug.Write("Nepotvrzená odpověď!");//taková stanice mmožná existuje
                         }
                         break;
                     }
-                    int timefinal = Environment.TickCount - timestart;
-                    if (timefinal > 1000) {
-                        System.Diagnostics.Debug.WriteLine("Timeout");
+                    if (Environment.TickCount - timestart > 1000) {
+                        Debug.WriteLine("Timeout");
                         break;
                     }
                 }
@@ -443,8 +437,7 @@ namespace Zalrator.Communication.Asimp {
             if (iLen < 22 || iLen > receiveBytes.Length)
                 return false;
 
-            int len = iLen;
-            len -= 2;
+            int len = iLen - 2;
 
             // The checksum is stored little-endian in the last two bytes. Added to the sum of
             // bytes 4 through iLen-3, it must give 0 modulo 0x10000.
@@ -630,10 +623,7 @@ namespace Zalrator.Communication.Asimp {
 
             uint secs = GetDataDWord(index, data);
             //datum znamé s přesností na sekundy
-            DateTime dt = dt0.AddSeconds(secs);
-
-
-            return dt;
+            return dt0.AddSeconds(secs);
         }
 
         /// <summary>

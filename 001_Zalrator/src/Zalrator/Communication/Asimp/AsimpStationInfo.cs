@@ -84,7 +84,7 @@ namespace Zalrator.Communication.Asimp
                 return;
 
             // Bit 0 of byte 5 carries the DHCP state.
-            dhcp = (AsimpBroadcastFinder.GetDataByte(5, data) & (byte)1) > 0;
+            dhcp = (AsimpBroadcastFinder.GetDataByte(5, data) & 1) > 0;
 
             byte[] ba = new byte[6];
             Array.Copy(data, 6, ba, 0, ba.Length);
