@@ -72,7 +72,7 @@ namespace Zalrator.Communication.Asimp
             hwId = AsimpBroadcastFinder.GetDataDWord(12,data);
             cfgId = AsimpBroadcastFinder.GetDataDWord(16,data);            
             serialNumber = "";
-            for (int i = 20; i <= 27; ++i) if (data[i] > 0) serialNumber += Convert.ToChar(data[i]).ToString();
+            for (int i = 20; i <= 27; ++i) if (data[i] > 0) serialNumber += Convert.ToChar(data[i]);
             serialNumber = serialNumber.Trim();
             hw = AsimpBroadcastFinder.GetString(36, data);
             cfg = AsimpBroadcastFinder.GetString(68, data);
@@ -80,7 +80,7 @@ namespace Zalrator.Communication.Asimp
             adrbytes = new byte[4];
             Array.Copy(data, 28, adrbytes, 0, adrbytes.Length);
             ip = new IPAddress(adrbytes);            
-            if (data.Length > (146))
+            if (data.Length > 146)
             {
                 adrbytes = new byte[4];
                 Array.Copy(data, 140, adrbytes, 0, adrbytes.Length);
@@ -107,7 +107,7 @@ namespace Zalrator.Communication.Asimp
             hwId = AsimpBroadcastFinder.GetDataDWord(12, data);
             cfgId = AsimpBroadcastFinder.GetDataDWord(16, data);
             serialNumber = "";
-            for (int i = 20; i <= 27; ++i) if (data[i] > 0) serialNumber += Convert.ToChar(data[i]).ToString();
+            for (int i = 20; i <= 27; ++i) if (data[i] > 0) serialNumber += Convert.ToChar(data[i]);
             serialNumber = serialNumber.Trim();
             hw = AsimpBroadcastFinder.GetString(28, data);
             cfg = AsimpBroadcastFinder.GetString(60, data);
@@ -236,7 +236,7 @@ namespace Zalrator.Communication.Asimp
             Debug.WriteLine("Complete");
         }
 
-        public void StationDetect(DetectionMode mode, IPEndPoint iepLocal, IPEndPoint iep1, NetworkInterface adapter)
+        public void StationDetect(DetectionMode mode, IPEndPoint iepLocal, IPEndPoint iepRemote, NetworkInterface adapter)
         {
             byte[] data2Send = new byte[2];
             // get information
@@ -244,7 +244,7 @@ namespace Zalrator.Communication.Asimp
             try
             {
                 sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
-                if (iep1.Address == IPAddress.Broadcast) sock.EnableBroadcast = true;
+                if (iepRemote.Address == IPAddress.Broadcast) sock.EnableBroadcast = true;
                 sock.Bind(iepLocal);
                 for (int i = 0; i < 3; ++i)
                 {                
@@ -260,9 +260,8 @@ namespace Zalrator.Communication.Asimp
                             data2Send = WrapAsimpMessage(0, 0x20, 0, 0xff, 0x8F, new byte[2]);
                             break;                    
                     }
-                    sock.SendTo(data2Send, iep1);
-                    IPEndPoint iepAny = new IPEndPoint(IPAddress.Any, 0);
-                    EndPoint epAny = iepAny;
+                    sock.SendTo(data2Send, iepRemote);
+                    EndPoint epSender = new IPEndPoint(IPAddress.Any, 0);
                     DateTime dtEnd = DateTime.Now.AddSeconds(0.5);
                     while (true)
                     {
@@ -271,8 +270,8 @@ namespace Zalrator.Communication.Asimp
                         if (sock.Available > 0)
                         {
                             byte[] bytes = new byte[1024];
-                            int iLen = sock.ReceiveFrom(bytes, ref epAny);
-                            if (iepLocal.Address.Equals(((IPEndPoint)epAny).Address)) continue;
+                            int iLen = sock.ReceiveFrom(bytes, ref epSender);
+                            if (iepLocal.Address.Equals(((IPEndPoint)epSender).Address)) continue;
                             if (CheckMessage(bytes, iLen) && iLen > 20)
                             {
                                 byte[] macbytes = new byte[6];
@@ -282,14 +281,14 @@ namespace Zalrator.Communication.Asimp
                                 if (item == null)
                                 {
                                     AsimpStationInfo info = new AsimpStationInfo();
-                                    macbytes = new byte[iLen - 4];
-                                    Array.Copy(bytes, 4, macbytes, 0, macbytes.Length);
+                                    byte[] frame = new byte[iLen - 4];
+                                    Array.Copy(bytes, 4, frame, 0, frame.Length);
                                     try
                                     {
-                                        info.Parse(macbytes);
+                                        info.Parse(frame);
                                         info.DetectionMode = mode;
                                         info.Adapter = adapter;
-                                        info.Port = ((IPEndPoint)epAny).Port;
+                                        info.Port = ((IPEndPoint)epSender).Port;
                                         lock (list) list.Add(info);
                                         OnFoundStation(info);
                                     }
@@ -297,8 +296,7 @@ namespace Zalrator.Communication.Asimp
                                 }
                             }
                         }
-                        DateTime dtNow = DateTime.Now;
-                        if (dtNow > dtEnd) break;
+                        if (DateTime.Now > dtEnd) break;
                     }                              
                 }
             }
@@ -355,7 +353,7 @@ namespace Zalrator.Communication.Asimp
                     if (received.Length > 6)
                     {
                         if (received[4] == 0) Result = EthernetSettingsResult.OK;
-                        else if (received[4] == 0xF7) Result = EthernetSettingsResult.NotSupported;
+                        else if (received[4] == (byte)AsimpNAK.NoPermissions) Result = EthernetSettingsResult.NotSupported;
                         else Result = EthernetSettingsResult.Error;
                     }
                     else Result = EthernetSettingsResult.Error;
@@ -371,7 +369,7 @@ namespace Zalrator.Communication.Asimp
                     if (received.Length > 6)
                     {
                         if (received[4] == 0) Result = EthernetSettingsResult.OK;
-                        else if (received[4] == 0xF7) Result = EthernetSettingsResult.NotSupported;
+                        else if (received[4] == (byte)AsimpNAK.NoPermissions) Result = EthernetSettingsResult.NotSupported;
                         else Result = EthernetSettingsResult.Error;
                     }
                     else Result = EthernetSettingsResult.Error;
@@ -397,17 +395,13 @@ namespace Zalrator.Communication.Asimp
         {
             byte[] received = null;
             int TimeOut = 1000;
-            EndPoint epLocal;
+            EndPoint epRemote;
             Socket sockW = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             try
             {
                 IPEndPoint iepOld = new IPEndPoint(oldip, ipPort);
-                if (ip != null)
-                {
-                    IPEndPoint end = new IPEndPoint(ip, ipPort);
-                    epLocal = (EndPoint)end;
-                }
-                else epLocal = (EndPoint)iepOld;            
+                if (ip != null) epRemote = new IPEndPoint(ip, ipPort);
+                else epRemote = iepOld;            
                 sockW.SendTo(data, iepOld);
                 int tStart = Environment.TickCount;
                 while (true)
@@ -419,22 +413,14 @@ namespace Zalrator.Communication.Asimp
                         int read;
                         try
                         {
-                            read = sockW.ReceiveFrom(bytes, ref epLocal);                        
-                        }
-                        catch (SocketException)
-                        {
-                            continue;
-                        }
-                        catch (ArgumentException)
-                        {
-                            continue;
+                            read = sockW.ReceiveFrom(bytes, ref epRemote);                        
                         }
                         catch
                         {
                             continue;
                         }
                         if (read < 4) continue;
-                        Debug.WriteLine("Receive " + epLocal.ToString());
+                        Debug.WriteLine("Receive " + epRemote);
                         for (int i = 0; i < read; ++i) Debug.Write(bytes[i].ToString("X2") + ",");
                         if (CheckMessage(bytes, read))
                         {
@@ -451,8 +437,7 @@ namespace Zalrator.Communication.Asimp
                     }
                     else
                     {
-                        int tActual = Environment.TickCount - tStart;
-                        if (tActual > TimeOut)
+                        if (Environment.TickCount - tStart > TimeOut)
                         {
                             Debug.WriteLine("Timeout");
                             break;
@@ -472,7 +457,7 @@ namespace Zalrator.Communication.Asimp
             byte[] received = null;
             IPAddress sourceIp = null;
             int TimeOut = 1000;            
-            EndPoint epLocal;
+            EndPoint epRemote;
             IPEndPoint iepBroadcast = new IPEndPoint(IPAddress.Broadcast, ipPort);
             foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
             {
@@ -491,12 +476,8 @@ namespace Zalrator.Communication.Asimp
                 sockW.EnableBroadcast = true;
                 sockW.Bind(iepLocal);
                 sockW.SendTo(data, iepBroadcast);
-                if (ip != null)
-                {
-                    IPEndPoint end = new IPEndPoint(ip, ipPort);
-                    epLocal = (EndPoint)end;
-                }
-                else epLocal = (EndPoint)iepBroadcast;            
+                if (ip != null) epRemote = new IPEndPoint(ip, ipPort);
+                else epRemote = iepBroadcast;            
                 int tStart = Environment.TickCount;
                 while (true)
                 {
@@ -504,8 +485,8 @@ namespace Zalrator.Communication.Asimp
                     if (sockW.Available > 0)
                     {
                         byte[] bytes = new byte[1024];
-                        int read = sockW.ReceiveFrom(bytes, ref epLocal);                    
-                        if (sourceIp.Equals(((IPEndPoint)epLocal).Address)) continue;
+                        int read = sockW.ReceiveFrom(bytes, ref epRemote);                    
+                        if (sourceIp.Equals(((IPEndPoint)epRemote).Address)) continue;
                         if (read < 8) continue;
                         if (CheckMessage(bytes, read))
                         {
@@ -522,8 +503,7 @@ namespace Zalrator.Communication.Asimp
                     }
                     else
                     {
-                        int tActual = Environment.TickCount - tStart;
-                        if (tActual > TimeOut)
+                        if (Environment.TickCount - tStart > TimeOut)
                         {
                             Debug.WriteLine("Timeout");
                             break;
@@ -541,9 +521,8 @@ namespace Zalrator.Communication.Asimp
         internal static bool CheckMessage(byte[] receiveBytes, int iLen)
         {
             if (receiveBytes == null || iLen < 6 || iLen > receiveBytes.Length) return false;
-            int index = iLen;
-            index = index - 2;
-            int checksum = (((int)receiveBytes[iLen - 1]) << 8) + (int)receiveBytes[iLen - 2];
+            int index = iLen - 2;
+            int checksum = (receiveBytes[iLen - 1] << 8) + receiveBytes[iLen - 2];
             for (int q = 4; q < index; ++q) checksum += receiveBytes[q];
             checksum &= 0xffff;
             if (checksum != 0) return false;
@@ -552,37 +531,37 @@ namespace Zalrator.Communication.Asimp
 
         public static byte[] WrapAsimpMessage(ushort idRelace, byte typKomunikace, byte odpoved, int adr, int frameId, byte[] msg)
         {
-            byte[] data1 = new byte[msg.Length + 6];            
-            byte[] datarel = new byte[data1.Length + 4];
-            data1[0] = (byte)adr;
-            data1[1] = (byte)frameId;
-            data1[2] = (byte)msg.Length;
-            data1[3] = (byte)msg.Length;            
-            for (int j = 0; j < msg.Length; ++j) data1[4 + j] = msg[j];
+            byte[] packetData = new byte[msg.Length + 6];            
+            byte[] fullPacketData = new byte[packetData.Length + 4];
+            packetData[0] = (byte)adr;
+            packetData[1] = (byte)frameId;
+            packetData[2] = (byte)msg.Length;
+            packetData[3] = (byte)msg.Length;            
+            for (int j = 0; j < msg.Length; ++j) packetData[4 + j] = msg[j];
             Int16 checksum = 0;
-            for (int k = 0; k < data1.Length - 2; k++) checksum -= data1[k];           
-            data1[4 + msg.Length] = (byte)checksum;
-            data1[5 + msg.Length] = (byte)((checksum) >> 8);
-            datarel[0] = (byte)idRelace;
-            datarel[1] = (byte)(idRelace >> 8);
-            datarel[2] = typKomunikace;
-            datarel[3] = odpoved;
+            for (int k = 0; k < packetData.Length - 2; k++) checksum -= packetData[k];           
+            packetData[4 + msg.Length] = (byte)checksum;
+            packetData[5 + msg.Length] = (byte)(checksum >> 8);
+            fullPacketData[0] = (byte)idRelace;
+            fullPacketData[1] = (byte)(idRelace >> 8);
+            fullPacketData[2] = typKomunikace;
+            fullPacketData[3] = odpoved;
             int pos = 4;
-            foreach (byte item in data1) datarel[pos++] = item;
-            return datarel;
+            foreach (byte item in packetData) fullPacketData[pos++] = item;
+            return fullPacketData;
         }
 #endregion
 
 #region Data read
         public static byte GetDataByte(int index, byte[] data)
         {
-            if (index >= data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
+            if (index >= data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index);
             return data[index];
         }
 
         public static UInt16 GetDataWord(int index, byte[] data)
         {
-            if ((index + 2) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
+            if ((index + 2) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index);
             unionInt v = new unionInt();
             v.b0 = data[index];
             v.b1 = data[index + 1];
@@ -591,7 +570,7 @@ namespace Zalrator.Communication.Asimp
 
         public static int GetDataInt(int index, byte[] data)
         {
-            if ((index + 2) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
+            if ((index + 2) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index);
             unionInt v = new unionInt();
             v.b0 = data[index + 1];
             v.b1 = data[index];
@@ -600,7 +579,7 @@ namespace Zalrator.Communication.Asimp
 
         public static UInt32 GetDataDWord(int index, byte[] data)
         {
-            if ((index + 4) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
+            if ((index + 4) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index);
             MyUnion v = new MyUnion();
             v.b0 = data[index];
             v.b1 = data[index + 1];
@@ -611,7 +590,7 @@ namespace Zalrator.Communication.Asimp
 
         public static int GetDataLong(int index, byte[] data)
         {
-            if ((index + 4) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
+            if ((index + 4) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index);
             MyUnion v = new MyUnion();
             v.b0 = data[index];
             v.b1 = data[index + 1];
@@ -622,7 +601,7 @@ namespace Zalrator.Communication.Asimp
 
         public static float GetDataFloat(int index, byte[] data)
         {
-            if ((index + 4) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
+            if ((index + 4) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index);
             MyUnion v = new MyUnion();
             v.b0 = data[index];
             v.b1 = data[index + 1];
@@ -633,21 +612,20 @@ namespace Zalrator.Communication.Asimp
 
         public static DateTime GetDataDateTime(int index, byte[] data)
         {
-            if ((index + 4) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
+            if ((index + 4) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index);
             DateTime date = new DateTime(2000, 1, 1, 0, 0, 0);
-            UInt32 st = GetDataDWord(index, data);
-            DateTime dt = date.AddSeconds(st);
-            return dt;
+            UInt32 secs = GetDataDWord(index, data);
+            return date.AddSeconds(secs);
         }
 
         public static string GetString(int index, byte[] data)
         {
-            if ((index + 1) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index.ToString());
+            if ((index + 1) > data.Length) throw new Exception("Pro požadovaný index nejsou data.\nIndex=" + index);
             string str = "";
             for (int i = index; i < data.Length; i++)
             {
                 if (data[i] == 0x00) break;
-                str += System.Convert.ToChar(data[i]).ToString();
+                str += Convert.ToChar(data[i]);
             }
             return str;
         }
@@ -684,8 +662,7 @@ namespace Zalrator.Communication.Asimp
         {
             string str = "";
             foreach (byte b in mac.GetAddressBytes()) str += string.Format("{0:X02}-", b);
-            str = str.TrimEnd('-');
-            return str;
+            return str.TrimEnd('-');
         }
 
         #region DIP switch
@@ -723,7 +700,7 @@ namespace Zalrator.Communication.Asimp
                 if (received.Length > 6)
                 {
                     if (received[4] == 0) Result = EthernetSettingsResult.OK;
-                    else if (received[4] == 0xF7) Result = EthernetSettingsResult.NotSupported;
+                    else if (received[4] == (byte)AsimpNAK.NoPermissions) Result = EthernetSettingsResult.NotSupported;
                     else Result = EthernetSettingsResult.Error;
                 }
                 else Result = EthernetSettingsResult.Error;
@@ -736,7 +713,7 @@ namespace Zalrator.Communication.Asimp
             else if (answer.Length < 5) return EthernetSettingsResult.Error;
             else if (answer[4] > 0)
             {
-                if (answer[4] == 0xF7) return EthernetSettingsResult.NotSupported; else return EthernetSettingsResult.Error;
+                if (answer[4] == (byte)AsimpNAK.NoPermissions) return EthernetSettingsResult.NotSupported; else return EthernetSettingsResult.Error;
             }
             else return EthernetSettingsResult.OK;
         }
@@ -753,7 +730,7 @@ namespace Zalrator.Communication.Asimp
             {
                 try
                 {
-                    port = AsimpBroadcastFinder.GetDataWord(7,received);
+                    port = GetDataWord(7, received);
                     info.SupportChangePort = true;
                 }
                 catch (Exception)
@@ -783,11 +760,11 @@ namespace Zalrator.Communication.Asimp
             data[0] = 0x1;
             data = WrapAsimpMessage(0, 0x00, 0, 1, 0x99, data);
             byte[] received = SendAsimpWaitIp(data, info.IpAddress, IPAddress.Any);
-            int port = 0;
+            int error = 0;
             if (DSAsimpCheck(received) == EthernetSettingsResult.OK)
             {
             }
-            return port;
+            return error;
         }
 #endregion
     }
