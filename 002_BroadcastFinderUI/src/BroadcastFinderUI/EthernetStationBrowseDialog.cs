@@ -55,11 +55,11 @@ namespace BroadcastFinderUI
                 try
                 {
                     using (StreamReader reader = new StreamReader(ideprefs)) xd.Load(reader);
-                    XmlNode idePerf = xd.SelectSingleNode("IdePreferences");
-                    if(idePerf!=null)
+                    XmlNode idePrefs = xd.SelectSingleNode("IdePreferences");
+                    if(idePrefs!=null)
                     {
-                        if (idePerf["IdeLanguage"] != null) 
-                            lang = idePerf["IdeLanguage"].InnerText;
+                        if (idePrefs["IdeLanguage"] != null) 
+                            lang = idePrefs["IdeLanguage"].InnerText;
                     }
                 }
                 catch(Exception) { }               
@@ -73,9 +73,9 @@ namespace BroadcastFinderUI
 
             // "cs" switches the UI culture to Czech, any other language to English.
             if (lang != "cs")
-                System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en");
+                Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en");
             else
-                System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("cs");
+                Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("cs");
 
             string portStr = ConfigurationManager.AppSettings["Port"];
             // Without a Port setting the field keeps 75.
@@ -119,8 +119,7 @@ namespace BroadcastFinderUI
 
             if (wifiActive)
             {
-                string msg = Strings.Msg_wifi_active;
-                MessageBox.Show(msg, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                MessageBox.Show(Strings.Msg_wifi_active, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
 
             // Starts the first search through the Refresh button, so the same network check and
@@ -165,7 +164,7 @@ namespace BroadcastFinderUI
             ListViewItem item = new ListViewItem(e.info.HwStrg);
             item.SubItems.Add(e.info.IpAddress.ToString() + (e.info.DHCP ? "   (DHCP)" : ""));
             item.SubItems.Add(AsimpBroadcastFinder.MACtoString(e.info.MAC));            
-            item.SubItems.Add(e.info.SerialNumber.ToString());
+            item.SubItems.Add(e.info.SerialNumber);
 
             if (e.info.IPMask.ToString() == "0.0.0.0")
             {
@@ -192,9 +191,9 @@ namespace BroadcastFinderUI
             string info = string.Format(Strings.Msg_serial_number,e.info.SerialNumber) + Environment.NewLine;
             info += "HW:" + e.info.HwStrg + Environment.NewLine;
             info += "HwId:" + e.info.HwId + Environment.NewLine;
-            info += "DHCP:" + e.info.DHCP.ToString() + Environment.NewLine;
-            info += Strings.Msg_gateway + e.info.IPGateway.ToString() + Environment.NewLine;
-            info += Strings.Msg_system_port + e.info.Port.ToString() + Environment.NewLine;
+            info += "DHCP:" + e.info.DHCP + Environment.NewLine;
+            info += Strings.Msg_gateway + e.info.IPGateway + Environment.NewLine;
+            info += Strings.Msg_system_port + e.info.Port + Environment.NewLine;
             info += "Adapter: " + e.info.Adapter.Name + "  " + ipAdapter.ToString() + Environment.NewLine;
             item.ToolTipText = info;
 
@@ -238,8 +237,7 @@ namespace BroadcastFinderUI
                 // as both the group key and the group header.
                 if ( listView1.Groups[adptName] == null)
                 {
-                    ListViewGroup main = listView1.Groups.Add(adptName, adptName);
-                    item.Group = main;
+                    item.Group = listView1.Groups.Add(adptName, adptName);
                 }
                 else
                     item.Group = listView1.Groups[adptName];
@@ -367,7 +365,7 @@ namespace BroadcastFinderUI
         /// Nastaveni parametrů vybrané stanice
         /// </summary>
         /// <param name="station">stanice</param>
-        private void SettingsIP(AsimpStationInfo station, AsimpBroadcastFinder finder, bool showMessageBoxWhenFinised)
+        private void SettingsIP(AsimpStationInfo station, AsimpBroadcastFinder finder, bool showMessageBoxWhenFinished)
         {
             if(station == null )
                 throw new ArgumentNullException();
@@ -410,7 +408,7 @@ namespace BroadcastFinderUI
                 IPAddress gateway = p.Gateway;
                 // A restart is offered only when DHCP or the port changes. New IP, mask or gateway
                 // values alone do not ask for one.
-                bool restartRequierd = p.DHCP != station.DHCP || station.Port != p.Port;
+                bool restartRequired = p.DHCP != station.DHCP || station.Port != p.Port;
                 bool useDHCP = p.DHCP;
 
                 // Frame90obsolete passes false as the last argument and both Frame8F modes pass
@@ -437,14 +435,14 @@ namespace BroadcastFinderUI
                         // Deletes the PC's ARP cache entry for the old address, so that traffic to
                         // that IP is not sent to a stale hardware mapping. The exit code is
                         // ignored.
-                        DoCommandLine("arp","-d " + old.ToString());
+                        DoCommandLine("arp","-d " + old);
                         station.IpAddress = ip; // the restart below goes to the new address
                         break;
                     case AsimpBroadcastFinder.EthernetSettingsResult.NotSupported: MessageBox.Show(Strings.Msg_permission, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Asterisk); break;
                     default: MessageBox.Show(Strings.Msg_error_settings, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Asterisk); break;
                 }
 
-                if (restartRequierd)
+                if (restartRequired)
                 {
                     // DefaultDesktopOnly shows the box on the active desktop and not as a child of
                     // this form.
@@ -509,13 +507,13 @@ namespace BroadcastFinderUI
 
         private void testToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            CircularProgressInfo wa = new CircularProgressInfo();
-            wa.Show();
-            wa.Refresh();
+            CircularProgressInfo progress = new CircularProgressInfo();
+            progress.Show();
+            progress.Refresh();
                        
 
-            System.Net.NetworkInformation.Ping pp = new Ping();
-            PingReply reply = pp.Send(IPAddress.Parse("192.168.35.198"), 1500);
+            Ping ping = new Ping();
+            PingReply reply = ping.Send(IPAddress.Parse("192.168.35.198"), 1500);
 
             int start = Environment.TickCount;
             do
@@ -524,9 +522,9 @@ namespace BroadcastFinderUI
                 Application.DoEvents();
             }
             while (Environment.TickCount - start < 2000);
-            wa.Close();
+            progress.Close();
 
-            MessageBox.Show("Ping result " + reply.Status.ToString());
+            MessageBox.Show("Ping result " + reply.Status);
 
             
 
@@ -585,8 +583,7 @@ namespace BroadcastFinderUI
                     line.SendPacketSync(req);                    
                     if(req.Result == AsimpResult.aresOK)
                     {
-                        if (req.Result == AsimpResult.aresOK)
-                            Debug.WriteLine("DIP Zapsán OK");
+                        Debug.WriteLine("DIP Zapsán OK");
 
                         // Zdaři se uložit a je potřeba pouze provést reset (preferovaná metoda )
                         ok = true;
@@ -612,8 +609,7 @@ namespace BroadcastFinderUI
                     }
                     else
                     {                        
-                        // The cast through byte shows the NAK's byte value in the message.
-                        string msg =  string.Format(Strings.Msg_error_code,(int)(byte)req.NAK);
+                        string msg =  string.Format(Strings.Msg_error_code,(int)req.NAK);
                         switch (req.NAK)
                         {
                             case AsimpNAK.NoPermissions:
@@ -632,8 +628,7 @@ namespace BroadcastFinderUI
                                 }
                                 break;
                             case AsimpNAK.UnknownFrame:
-                                string unkn = string.Format(Strings.Msg_error_unknown_frame + "\n{0}",msg);
-                                MessageBox.Show(unkn, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+                                MessageBox.Show(string.Format(Strings.Msg_error_unknown_frame + "\n{0}",msg), Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
                                 ok = true;
                                 break;
                             default:                                         
@@ -738,8 +733,7 @@ namespace BroadcastFinderUI
 
             // The Info dialog is modal and shown whatever the result, after the line is stopped
             // and before the code is returned.
-            Info inf = new Info();
-            inf.ShowDialog();
+            new Info().ShowDialog();
             return reason;
         }
 
@@ -758,8 +752,7 @@ namespace BroadcastFinderUI
                         // DipConfiguration is a comma-separated list, trimmed and compared
                         // case-insensitively with HwStrg. For example "abc, Def" enables the item
                         // for HwStrg "DEF".
-                        string[] lst = dipStr.ToUpperInvariant().Split(new Char[] { ',' });
-                        foreach(string s in lst)
+                        foreach(string s in dipStr.ToUpperInvariant().Split(','))
                             dips.Add(s.Trim());                        
                     }
 
@@ -783,9 +776,8 @@ namespace BroadcastFinderUI
         {
             Debug.WriteLine(e.ToString());
 
-            // KeyPreview is on, so Escape (27) reaches the form first and cancels a running
-            // search.
-            if (e.KeyValue == 27 && finder != null)
+            // KeyPreview is on, so Escape reaches the form first and cancels a running search.
+            if (e.KeyCode == Keys.Escape && finder != null)
             {
                 // zruseni
                 finder.CancelDetect();
@@ -820,18 +812,18 @@ namespace BroadcastFinderUI
         /// <summary>
         /// Nastaveni ip adresy stanice
         /// </summary>
-        /// <param name="myip">ip adresa stanice, který chci nastavit</param>
-        public void NastavIP(IPAddress myip, int port)
+        /// <param name="stationIp">ip adresa stanice, který chci nastavit</param>
+        public void NastavIP(IPAddress stationIp, int port)
         {        
             ProgressInfo p = new ProgressInfo(true);
             p.Text = "Komunikace se stanicí";           
             p.Show(this);
             p.Refresh();
             NetworkInterface myAdapter = null;
-            IPEndPoint broadcast=null;
+            IPEndPoint local=null;
             // Takes the first adapter that is up, is Ethernet or Wi-Fi, has no "VirtualBox" in its
-            // name and has an IPv4 address. The broadcast endpoint is that adapter's own address
-            // with the given port.
+            // name and has an IPv4 address. The local endpoint is that adapter's own address with
+            // the given port.
             foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
             {
                 IPAddress ip = null;
@@ -854,7 +846,7 @@ namespace BroadcastFinderUI
 
                 if (ip != null)
                 {
-                    broadcast = new IPEndPoint(ip, port);
+                    local = new IPEndPoint(ip, port);
                     break;
                 }
             }
@@ -866,9 +858,9 @@ namespace BroadcastFinderUI
                
             }
 
-            IPEndPoint to = new IPEndPoint(myip, port);
+            IPEndPoint to = new IPEndPoint(stationIp, port);
             AsimpBroadcastFinder find = new AsimpBroadcastFinder(port);
-            find.StationDetect(AsimpBroadcastFinder.DetectionMode.Frame8F, broadcast, to, myAdapter );
+            find.StationDetect(AsimpBroadcastFinder.DetectionMode.Frame8F, local, to, myAdapter );
             // Only the first detected station is used.
             if (find.GetStationList().Length == 0)
             {
