@@ -98,7 +98,6 @@ namespace BroadcastFinderUI
 			// A form shown with ShowDialog is not disposed when it closes, so the text is read
 			// first and the form released here.
 			dlgText.Dispose();
-			dlgText=null;
 			return returnval;
 		}
 		#endregion
@@ -112,7 +111,7 @@ namespace BroadcastFinderUI
 		private void textBoxText_KeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
 		{
 			// Carriage return confirms the entry like the OK button.
-			if(e.KeyChar == (char)13)
+			if(e.KeyChar == (char)Keys.Enter)
 				buttonOk_Click(this, EventArgs.Empty);
 		}
 
